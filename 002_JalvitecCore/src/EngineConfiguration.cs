@@ -7,7 +7,7 @@ namespace Jalvitec.Core;
 /// </summary>
 public sealed record EngineConfiguration(
     string SingBoxJson,
-    string XrayJson,
+    string? XrayJson,
     string UpstreamHost,
     string LoopbackUsername,
     string LoopbackPassword,

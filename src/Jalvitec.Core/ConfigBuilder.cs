@@ -215,7 +215,7 @@ public static class ConfigBuilder
                     ["type"] = "tun",
                     ["tag"] = "tun-in",
                     ["interface_name"] = AdapterName,
-                    ["address"] = Strings(["172.29.89.1/30", "fdfe:6b61:6100::1/126"]),
+                    ["address"] = Strings([AdapterIpv4 + "/30", AdapterIpv6 + "/126"]),
                     ["mtu"] = 1400,
                     ["auto_route"] = true,
                     ["strict_route"] = true,

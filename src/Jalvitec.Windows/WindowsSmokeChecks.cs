@@ -472,7 +472,7 @@ public static class WindowsSmokeChecks
         .GetAllNetworkInterfaces()
         .FirstOrDefault(adapter => adapter.OperationalStatus == OperationalStatus.Up &&
             adapter.GetIPProperties().UnicastAddresses.Any(address =>
-                address.Address.Equals(IPAddress.Parse("172.29.89.1"))));
+                address.Address.Equals(IPAddress.Parse(ConfigBuilder.AdapterIpv4))));
 
     private static uint? BestInterface(string address)
     {

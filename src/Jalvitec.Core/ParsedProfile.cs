@@ -58,8 +58,8 @@ internal sealed class ParsedProfile
         if (link.AbsolutePath is not ("" or "/")) throw new FormatException("Путь транспорта указывается в параметре path.");
         // Keys are compared case-insensitively, so "SNI" and "sni" together count as a duplicate
         // and fail TryAdd.
-        var query = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
-        foreach (var item in link.Query.TrimStart('?').Split('&', System.StringSplitOptions.RemoveEmptyEntries))
+        var query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in link.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var pair = item.Split('=', 2);
             var key = Decode(pair[0]);
@@ -77,8 +77,8 @@ internal sealed class ParsedProfile
     private void Validate()
     {
         var allowed = Kind == "vless"
-            ? new HashSet<string>(["security", "type", "encryption", "flow", "sni", "peer", "fp", "pbk", "sid", "spx", "alpn", "host", "path", "mode", "extra", "insecure", "allowInsecure", "headerType"], System.StringComparer.OrdinalIgnoreCase)
-            : new HashSet<string>(["sni", "peer", "security", "alpn", "obfs", "obfs-password", "insecure", "allowInsecure", "upmbps", "downmbps", "mport"], System.StringComparer.OrdinalIgnoreCase);
+            ? new HashSet<string>(["security", "type", "encryption", "flow", "sni", "peer", "fp", "pbk", "sid", "spx", "alpn", "host", "path", "mode", "extra", "insecure", "allowInsecure", "headerType"], StringComparer.OrdinalIgnoreCase)
+            : new HashSet<string>(["sni", "peer", "security", "alpn", "obfs", "obfs-password", "insecure", "allowInsecure", "upmbps", "downmbps", "mport"], StringComparer.OrdinalIgnoreCase);
         if (Query.Keys.Any(k => !allowed.Contains(k))) throw new NotSupportedException("Ссылка содержит неподдерживаемые параметры VPN.");
         // Only "", "0" or any casing of "false" pass; "1", "true" or "no" all reject the link.
         foreach (var key in new[] { "insecure", "allowInsecure" })
@@ -98,7 +98,7 @@ internal sealed class ParsedProfile
             return;
         }
         // Format "D" needs the hyphenated 36-character GUID form; no braces or bare 32 hex digits.
-        if (!System.Guid.TryParseExact(Credential, "D", out _)) throw new FormatException("Некорректный идентификатор VLESS.");
+        if (!Guid.TryParseExact(Credential, "D", out _)) throw new FormatException("Некорректный идентификатор VLESS.");
         if (Security is not ("tls" or "reality")) throw new FormatException("Для VLESS требуется TLS или Reality.");
         if (Transport is not ("tcp" or "raw" or "xhttp")) throw new NotSupportedException("Поддерживаются VLESS TCP/Reality и XHTTP.");
         if (Get("encryption", "none") != "none") throw new NotSupportedException("Поддерживается VLESS encryption=none.");

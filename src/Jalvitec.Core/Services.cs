@@ -1,7 +1,5 @@
-using System.Buffers.Binary;
-using System.Formats.Asn1;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace Jalvitec.Core;
 
@@ -19,7 +17,7 @@ public static class EngineIntegrity
     public const string XrayArm64Sha256 = "26f5192e31ced83ed4f8eaed2c6388faf75f29dee9523448e474d95033dc3b31";
     public static void Verify(string fullPath)
     {
-        var arm64 = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64;
+        var arm64 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
         // Matching is on the file name alone, case-insensitively, so any other name throws before
         // the file is opened.
         string expected = Path.GetFileName(fullPath).ToLowerInvariant() switch

@@ -46,7 +46,7 @@ public static class WindowsSmokeChecks
             return new
             {
                 Apartment = "STA",
-                System.Environment.OSVersion.VersionString,
+                Environment.OSVersion.VersionString,
                 ProcessArchitecture = RuntimeInformation.ProcessArchitecture.ToString(),
             };
         });

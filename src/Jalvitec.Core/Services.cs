@@ -26,10 +26,10 @@ public static class EngineIntegrity
             "xray.exe" => arm64 ? XrayArm64Sha256 : XraySha256,
             _ => throw new InvalidOperationException("Неизвестное VPN ядро."),
         };
-        using var f = File.OpenRead(fullPath);
+        using var stream = File.OpenRead(fullPath);
         // Hashes the whole stream; a missing or unreadable file throws here rather than failing
         // the comparison.
-        var actual = Convert.ToHexStringLower(SHA256.HashData(f));
+        var actual = Convert.ToHexStringLower(SHA256.HashData(stream));
         // Both sides are decoded to 32 bytes and compared in constant time, so timing doesn't
         // reveal how many leading bytes match.
         if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(expected), Convert.FromHexString(actual)))
